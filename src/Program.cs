@@ -23,6 +23,7 @@ namespace BralaTor
             catch (Exception ex)
             {
                 Console.WriteLine("Errore: " + ex.Message);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -45,7 +46,7 @@ namespace BralaTor
             installProcess.Start();
             installProcess.WaitForExit();
 
-            if (installProcess.ExitCode != 0)
+            if (installProcess.ExitCode != 0 && installProcess.ExitCode != 3010) // 3010: installato, riavvio richiesto
             {
                 throw new Exception($"Installazione fallita, codice: {installProcess.ExitCode}");
             }

@@ -14,6 +14,7 @@ namespace BralaTor
         static readonly string Msi = Path.Combine(AppContext.BaseDirectory, "data", "rustdesk.msi");
         static readonly byte[] MsiSignature = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
         readonly string work = Directory.CreateTempSubdirectory().FullName;
+        int exitCode;
 
         static string SourceDir([CallerFilePath] string file = "")
         {
@@ -48,6 +49,7 @@ namespace BralaTor
             using var program = Process.Start(start);
             string output = program.StandardOutput.ReadToEnd();
             program.WaitForExit();
+            exitCode = program.ExitCode;
             return output;
         }
 
@@ -100,6 +102,7 @@ namespace BralaTor
             string output = Run(null);
 
             Assert.Contains("Errore: File MSI non trovato", output);
+            Assert.Equal(1, exitCode);
             Assert.Empty(DeployedConfigs());
         }
 
